@@ -475,5 +475,142 @@ namespace DependencyServiceInjection.Droid
 
 
 
+        public string strGPSScannedBefore = "";
+
+        /// <summary>
+        /// Subscribes the three handlers for the GPS and, with Bluetooth already on, runs the
+        /// Bluetooth-on path once.
+        /// </summary>
+        public void StartBluetoothGPS(CancellationToken pobjCancellationToken)
+        {
+            IBluetoothLE ble = CrossBluetoothLE.Current;
+            IAdapter adapter = CrossBluetoothLE.Current.Adapter;
+            ble.StateChanged += (s, e) => objEventHandlerStateChanged(s, e, pobjCancellationToken, ble, adapter, "GPS");
+            adapter.DeviceDisconnected += (s, a) => objEventHandlerDeviceDisconnected(s, a, pobjCancellationToken, "GPS");
+            adapter.DeviceConnectionLost += (s, a) => objEventHandlerDeviceConnectionLost(s, a, pobjCancellationToken, ble, adapter, "GPS");
+            if (ble.State == BluetoothState.On)
+            {
+                objEventHandlerStateChanged(ble, new BluetoothStateChangedArgs(BluetoothState.Off, BluetoothState.On), pobjCancellationToken, ble, adapter, "GPS");
+            }
+        }
+
+        /// <summary>
+        /// Scans until the device with pstrGUID is discovered (true), or the scan times out or is
+        /// cancelled (false). A GUID found before is not scanned for again.
+        /// </summary>
+        public async Task<bool> DoScan(string pstrDeviceType, string pstrGUID, CancellationToken pobjCancellationToken)
+        {
+            if (strGPSScannedBefore == pstrGUID)
+            {
+                return true;
+            }
+            IAdapter adapter = CrossBluetoothLE.Current.Adapter;
+            bool bolFound = false;
+            EventHandler<DeviceEventArgs> objEventHandlerDeviceDiscovered = (s, a) =>
+            {
+                if (a.Device.Id == new Guid(pstrGUID))
+                {
+                    bolFound = true;
+                    adapter.StopScanningForDevicesAsync();
+                }
+            };
+            adapter.DeviceDiscovered += objEventHandlerDeviceDiscovered;
+            try
+            {
+                await adapter.StartScanningForDevicesAsync(cancellationToken: pobjCancellationToken);
+            }
+            finally
+            {
+                adapter.DeviceDiscovered -= objEventHandlerDeviceDiscovered;
+            }
+            if (bolFound)
+            {
+                strGPSScannedBefore = pstrGUID;
+            }
+            return bolFound;
+        }
+
+        /// <summary>
+        /// Subscribes to the GPS's notifying characteristic and keeps each sentence in App. The
+        /// first one marks the GPS connected. Cancelling the source stops the updates.
+        /// </summary>
+        async private void ReadDataGPS(IDevice pobjDevice, CancellationTokenSource pobjCancellationTokenSource)
+        {
+            try
+            {
+                foreach (IService objService in await pobjDevice.GetServicesAsync())
+                {
+                    foreach (ICharacteristic objCharacteristic in await objService.GetCharacteristicsAsync())
+                    {
+                        if (!objCharacteristic.CanUpdate)
+                        {
+                            continue;
+                        }
+                        objCharacteristic.ValueUpdated += (s, a) =>
+                        {
+                            if (pobjCancellationTokenSource.IsCancellationRequested)
+                            {
+                                return;
+                            }
+                            EvmeBex.App.strGPSData = a.Characteristic.StringValue;
+                            if (!EvmeBex.App.bolBluetoothGPSConnected)
+                            {
+                                EvmeBex.App.bolBluetoothGPSConnected = true;
+                                if (EvmeBex.StartupPage.objGUIUpdateClassStartupPage != null)
+                                {
+                                    EvmeBex.StartupPage.objGUIUpdateClassStartupPage.DoColorUpdate("GPS", Xamarin.Forms.Color.Green);
+                                }
+                                EvmeBex.App.ChatSendStatus("ReadDataGPS", EvmeBex.App.bolSignalrRConnected, EvmeBex.App.bolBluetoothGPSConnected);
+                            }
+                        };
+                        await objCharacteristic.StartUpdatesAsync();
+                        pobjCancellationTokenSource.Token.Register(() => objCharacteristic.StopUpdatesAsync());
+                        return;
+                    }
+                }
+            }
+            catch (Exception ex1)
+            {
+            }
+        }
+
+        /// <summary>
+        /// Advertises the phone as connectable, with the password as its 16-bit service UUID.
+        /// </summary>
+        private void StartBLEGattServer()
+        {
+            try
+            {
+                myBluetoothLeAdvertiser = BluetoothAdapter.DefaultAdapter.BluetoothLeAdvertiser;
+                myAdvertisingCallback = new BleAdvertiseCallback(this);
+                AdvertiseSettings objAdvertiseSettings = new AdvertiseSettings.Builder().SetConnectable(true).Build();
+                AdvertiseData objAdvertiseData = new AdvertiseData.Builder()
+                    .AddServiceUuid(new ParcelUuid(UUID.FromString("0000" + EvmeBex.App.ushortPhoneBTPassword.ToString("X4") + "-0000-1000-8000-00805F9B34FB")))
+                    .Build();
+                myBluetoothLeAdvertiser.StartAdvertising(objAdvertiseSettings, objAdvertiseData, myAdvertisingCallback);
+            }
+            catch (Exception ex1)
+            {
+                bolBLEAdvertising = false;
+            }
+        }
+
+        /// <summary>
+        /// A failed start clears the advertising flag, so the next Bluetooth-on tries again.
+        /// </summary>
+        private class BleAdvertiseCallback : AdvertiseCallback
+        {
+            readonly SendNativeCommandImplementation objSendNativeCommandImplementation;
+
+            public BleAdvertiseCallback(SendNativeCommandImplementation pobjSendNativeCommandImplementation)
+            {
+                objSendNativeCommandImplementation = pobjSendNativeCommandImplementation;
+            }
+
+            public override void OnStartFailure(AdvertiseFailure errorCode)
+            {
+                objSendNativeCommandImplementation.bolBLEAdvertising = false;
+            }
+        }
     }
 }

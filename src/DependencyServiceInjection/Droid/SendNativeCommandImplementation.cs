@@ -15,17 +15,14 @@ using Java.Lang;
 using Plugin.BLE;
 using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.Contracts;
-using Plugin.BLE.Abstractions.Extensions;
 using Xamarin.Forms;
 using ToastLength = Android.Widget.ToastLength;
 using static Android.Bluetooth.BluetoothAdapter;
-using Javax.Net.Ssl;
 using System.Net;
 using System.Threading.Tasks;
 using WifiManager = Android.Net.Wifi.WifiManager;
 using System.Text.RegularExpressions;
 using System.Security.Cryptography;
-using Android.Util;
 using DependencyServiceInjection.Droid;
 using Xamarin;
 using Exception = System.Exception;
@@ -916,6 +913,22 @@ namespace DependencyServiceInjection.Droid
 
             }
             return bolReturn;
+        }
+
+        bool CheckForInternetConnection()
+        {
+            try
+            {
+                using (System.Net.Http.HttpClient objHttpClient = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(5) })
+                {
+                    objHttpClient.GetAsync(EvmeBex.App.strBaseURL).Wait();
+                    return true;
+                }
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         public bool SetWiFiStatus(bool bolMode)
