@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 using System.Threading;
 using Android;
@@ -73,6 +75,15 @@ namespace EvmeBex.Tests
         /// <summary>Waits for a line of the phone's log from index pintFrom on that starts with pstrText.</summary>
         public static bool Logged(string pstrText, int pintFrom, int pintSeconds = 20) =>
             WaitFor(() => Phone.Log.Skip(pintFrom).Any(l => l.StartsWith(pstrText)), pintSeconds);
+
+        /// <summary>A URL on this machine where nothing listens.</summary>
+        public static string ClosedURL()
+        {
+            TcpListener objListener = new TcpListener(IPAddress.Loopback, 0);
+            objListener.Start();
+            objListener.Stop();
+            return "http://127.0.0.1:" + ((IPEndPoint)objListener.LocalEndpoint).Port + "/";
+        }
 
         public static bool WaitFor(Func<bool> pfuncCondition, int pintSeconds = 20)
         {

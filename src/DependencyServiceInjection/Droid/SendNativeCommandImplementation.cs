@@ -475,7 +475,11 @@ namespace DependencyServiceInjection.Droid
                         {
                             using (System.IO.Stream rs = resp.GetResponseStream())
                             {
-                                rs.ReadTimeout = 5000;
+                                // Mono's response stream takes a read timeout; .NET's throws on one.
+                                if (rs.CanTimeout)
+                                {
+                                    rs.ReadTimeout = 5000;
+                                }
                                 byte[] readBuffer = new byte[4 * 1024];
                                 using (FileStream objFS = new FileStream(strFilename1, FileMode.Append))
                                 {
@@ -680,7 +684,11 @@ namespace DependencyServiceInjection.Droid
                         {
                             using (System.IO.Stream rs = resp.GetResponseStream())
                             {
-                                rs.ReadTimeout = 5000;
+                                // Mono's response stream takes a read timeout; .NET's throws on one.
+                                if (rs.CanTimeout)
+                                {
+                                    rs.ReadTimeout = 5000;
+                                }
                                 byte[] readBuffer = new byte[4 * 1024];
                                 using (FileStream objFS = new FileStream(strFilename1, FileMode.Append))
                                 {
