@@ -32,6 +32,7 @@ namespace EvmeBex.Tests
         public readonly string strDownloadFolder;
         public readonly string strURL;
         public readonly string strGPSGUID;
+        public readonly BluetoothDevice objGPS = new BluetoothDevice("C0:FF:EE:00:0A:01", "ProNav GPS", "$GPGGA,1", "$GPRMC,2");
         readonly List<string> lstChat = new List<string>();
 
         public AppFixture()
@@ -47,7 +48,7 @@ namespace EvmeBex.Tests
             dictSettings["BaseURL"] = strURL;
             File.WriteAllText(strSettingsFile, JsonSerializer.Serialize(dictSettings));
             strGPSGUID = dictSettings["GPSGUID"];
-            BluetoothAdapter.DefaultAdapter.Peripherals.Add(new BluetoothDevice("C0:FF:EE:00:0A:01", "ProNav GPS", "$GPGGA,1", "$GPRMC,2"));
+            BluetoothAdapter.DefaultAdapter.Peripherals.Add(objGPS);
 
             HubConnection objOperator = new HubConnectionBuilder().WithUrl(strURL + "chathub").Build();
             objOperator.On<string, bool, bool>("SendStatus", (a, b, c) => Heard("SendStatus", a, b, c));
