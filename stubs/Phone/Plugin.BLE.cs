@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Android;
@@ -181,8 +180,7 @@ namespace Plugin.BLE
         }
 
         public bool CanUpdate => arrSentences.Length > 0;
-        public byte[] Value { get; private set; } = new byte[0];
-        public string StringValue => Encoding.UTF8.GetString(Value);
+        public string StringValue { get; private set; } = "";
         public event EventHandler<CharacteristicUpdatedEventArgs> ValueUpdated;
 
         public Task StartUpdatesAsync(CancellationToken cancellationToken = default)
@@ -203,7 +201,7 @@ namespace Plugin.BLE
         {
             for (int i = 0; !pobjCancellationToken.IsCancellationRequested && objDevice.State == DeviceState.Connected; i++)
             {
-                Value = Encoding.UTF8.GetBytes(arrSentences[i % arrSentences.Length]);
+                StringValue = arrSentences[i % arrSentences.Length];
                 ValueUpdated?.Invoke(this, new CharacteristicUpdatedEventArgs(this));
                 await Task.Delay(1000);
             }
