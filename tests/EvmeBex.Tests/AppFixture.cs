@@ -58,6 +58,7 @@ namespace EvmeBex.Tests
             objOperator.StartAsync().Wait();
 
             new Android.App.Instrumentation().CallActivityOnCreate(new Droid.MainActivity(), null);
+            WaitFor(() => App.bolSignalrRConnected);
         }
 
         public static ISendNativeCommand Command => DependencyService.Get<ISendNativeCommand>();
