@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Android;
 using Xunit;
 
@@ -74,6 +75,18 @@ namespace EvmeBex.Tests
             AppFixture.Command.CheckVersions();
             Assert.True(AppFixture.Logged("toast: EvmeBex CheckVersions error", intLog));
             App.strBaseURL = objFixture.strURL;
+        }
+
+        [Fact]
+        public void DownloadsV2StopWhenTheServerIsUnreachable()
+        {
+            int intLog = Phone.Log.Length;
+            App.strBaseURL = AppFixture.ClosedURL();
+            bool bolRelease = Task.Run(AppFixture.Command.DownloadNewApkV2).Wait(TimeSpan.FromSeconds(30));
+            bool bolBeta = Task.Run(AppFixture.Command.DownloadNewApkBetaV2).Wait(TimeSpan.FromSeconds(30));
+            App.strBaseURL = objFixture.strURL;
+            Assert.True(bolRelease && bolBeta);
+            Assert.True(AppFixture.Logged("toast: EvmeBex APK update file does NOT exist.  Update stopped.", intLog));
         }
 
         [Fact]

@@ -452,6 +452,7 @@ namespace DependencyServiceInjection.Droid
                 long iReportingBoundary = 0;
                 while (iFileLength == 0 || iPartialFileLength < iFileLength)
                 {
+                    long iPartialFileLengthBefore = iPartialFileLength;
                     try
                     {
                         HttpWebRequest req = (HttpWebRequest)WebRequest.Create(urlAPK);
@@ -510,6 +511,11 @@ namespace DependencyServiceInjection.Droid
                     }
                     catch
                     {
+                    }
+                    // A pass that added nothing, or a server that gives no length, ends the download; it is reported below.
+                    if (iFileLength == 0 || iPartialFileLength == iPartialFileLengthBefore)
+                    {
+                        break;
                     }
                 }
                 if (iFileLength == iPartialFileLength)
@@ -661,6 +667,7 @@ namespace DependencyServiceInjection.Droid
                 long iReportingBoundary = 0;
                 while (iFileLength == 0 || iPartialFileLength < iFileLength)
                 {
+                    long iPartialFileLengthBefore = iPartialFileLength;
                     try
                     {
                         HttpWebRequest req = (HttpWebRequest)WebRequest.Create(urlAPK);
@@ -719,6 +726,11 @@ namespace DependencyServiceInjection.Droid
                     }
                     catch
                     {
+                    }
+                    // A pass that added nothing, or a server that gives no length, ends the download; it is reported below.
+                    if (iFileLength == 0 || iPartialFileLength == iPartialFileLengthBefore)
+                    {
+                        break;
                     }
                 }
                 if (iFileLength == iPartialFileLength)
