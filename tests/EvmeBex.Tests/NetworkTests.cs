@@ -52,7 +52,7 @@ namespace EvmeBex.Tests
         {
             int intFrom = Phone.Log.Length;
             AppFixture.Command.SetNetworkPref("7", "310260");
-            Assert.Contains("exec: su -c echo \"AT+COPS=1,2,\"\"310260\"\",7\r\" > /dev/smd11 & input keyevent 66", Phone.Log[intFrom..]);
+            Assert.Contains("exec: su -c echo \"AT+COPS=1,2,\\\"310260\\\",7\r\" > /dev/smd11 & input keyevent 66", Phone.Log[intFrom..]);
             Assert.Equal(" M", AppFixture.Command.LookupManualNetworkSelection());
             intFrom = Phone.Log.Length;
             Assert.Equal(" M", AppFixture.Command.LookupManualNetworkSelection());

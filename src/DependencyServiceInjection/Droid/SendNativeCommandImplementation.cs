@@ -1037,7 +1037,7 @@ namespace DependencyServiceInjection.Droid
                 }
                 else if (NetworkOperator != "0")
                 {
-                    strNetworkCommand = $"echo \"AT+COPS=1,2,\"\"{NetworkOperator}\"\",{NetworkMode}\r\" > " + EvmeBex.App.strModemName + " & input keyevent 66";
+                    strNetworkCommand = $"echo \"AT+COPS=1,2,\\\"{NetworkOperator}\\\",{NetworkMode}\r\" > " + EvmeBex.App.strModemName + " & input keyevent 66";
                 }
                 await Runtime.GetRuntime().Exec(new string[] { "su", "-c", strNetworkCommand }).WaitForAsync();
                 EvmeBex.App.bolTriggerNetworkSelectionLookup = true;
