@@ -190,6 +190,7 @@ namespace Android.Media
     public class AudioManager : Java.Lang.Object
     {
         public void SetStreamVolume(Stream streamType, int index, int flags) => Phone.Write($"volume {streamType} {index}");
+        public int GetStreamMaxVolume(Stream streamType) => 15;
     }
 
     public class ToneGenerator : Java.Lang.Object
@@ -201,6 +202,7 @@ namespace Android.Media
             Phone.Write($"tone {toneType} {durationMs} ms at {intVolume}");
             return true;
         }
+        public void Release() { }
     }
 }
 

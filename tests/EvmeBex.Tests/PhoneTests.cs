@@ -93,12 +93,12 @@ namespace EvmeBex.Tests
         public void SpeakMessageSetsVolumeAndSoundsTheToneOnlyWhenAsked()
         {
             int intFrom = Phone.Log.Length;
-            AppFixture.Command.SpeakMessage("Battery low", false, 7);
-            Assert.Equal(new[] { "volume Music 7", "speak: Battery low" }, Audio(intFrom));
+            AppFixture.Command.SpeakMessage("Battery low", false, 40);
+            Assert.Equal(new[] { "volume Music 6", "speak: Battery low" }, Audio(intFrom));
             intFrom = Phone.Log.Length;
-            AppFixture.Command.SpeakMessage("Obstacle ahead", true, 9);
+            AppFixture.Command.SpeakMessage("Obstacle ahead", true, 60);
             Assert.True(AppFixture.Logged("speak: Obstacle ahead", intFrom, 10));
-            Assert.Equal(new[] { "volume Music 9", "tone CdmaCallSignalIsdnNormal 4000 ms at 9", "speak: Obstacle ahead" }, Audio(intFrom));
+            Assert.Equal(new[] { "volume Music 9", "tone CdmaCallSignalIsdnNormal 4000 ms at 60", "speak: Obstacle ahead" }, Audio(intFrom));
         }
 
         [Fact]

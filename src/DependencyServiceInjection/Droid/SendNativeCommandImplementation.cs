@@ -148,12 +148,13 @@ namespace DependencyServiceInjection.Droid
                     pintPercent = 5;
                 }
                 AudioManager audio = (AudioManager)(context.GetSystemService(Context.AudioService));
-                audio.SetStreamVolume(Android.Media.Stream.Music, pintPercent, 0);
+                audio.SetStreamVolume(Android.Media.Stream.Music, audio.GetStreamMaxVolume(Android.Media.Stream.Music) * pintPercent / 100, 0);
                 if (pbolAlertFirst)
                 {
                     ToneGenerator tone = new ToneGenerator(Android.Media.Stream.Music, pintPercent);
                     tone.StartTone(Tone.CdmaCallSignalIsdnNormal, 4000);
                     await Task.Delay(4000);
+                    tone.Release();
                 }
 
                 textToSpeech.Speak(pstrMessage, QueueMode.Flush, null, null);
