@@ -406,6 +406,8 @@ namespace DependencyServiceInjection.Droid
                         catch (IOException e2)
                         {
                             e2.PrintStackTrace();
+                            this.SendToast("EvmeBex APK file install error.  " + e2.Message);
+                            return;
                         }
                         this.RestartApp();
                     }
@@ -428,6 +430,8 @@ namespace DependencyServiceInjection.Droid
             }
             catch (System.Exception ex2)
             {
+                this.SendToast("EvmeBex file download error.  " + ex2.Message);
+                EvmeBex.App.ChatSendWarning("Error preparing update file download");
             }
         }
         public void DownloadNewApkV2()
@@ -547,6 +551,7 @@ namespace DependencyServiceInjection.Droid
                         catch (IOException e2)
                         {
                             e2.PrintStackTrace();
+                            this.SendToast("EvmeBex APK file install error.  " + e2.Message);
                         }
                     }
                     catch (System.Exception ex3)
@@ -562,6 +567,8 @@ namespace DependencyServiceInjection.Droid
             }
             catch (System.Exception ex2)
             {
+                this.SendToast("EvmeBex file download error.  " + ex2.Message);
+                EvmeBex.App.ChatSendWarning("Error preparing update file download");
             }
         }
         public void DownloadNewApkBeta()
@@ -622,6 +629,8 @@ namespace DependencyServiceInjection.Droid
                         catch (IOException e2)
                         {
                             e2.PrintStackTrace();
+                            this.SendToast("EvmeBex APK file install error.  " + e2.Message);
+                            return;
                         }
                         this.RestartApp();
                     }
@@ -643,6 +652,8 @@ namespace DependencyServiceInjection.Droid
             }
             catch (System.Exception ex2)
             {
+                this.SendToast("EvmeBex file download error.  " + ex2.Message);
+                EvmeBex.App.ChatSendWarning("Error preparing beta update file download");
             }
         }
         public void DownloadNewApkBetaV2()
@@ -762,6 +773,7 @@ namespace DependencyServiceInjection.Droid
                         catch (IOException e2)
                         {
                             e2.PrintStackTrace();
+                            this.SendToast("EvmeBex APK file install error.  " + e2.Message);
                         }
                     }
                     catch (System.Exception ex3)
@@ -777,6 +789,8 @@ namespace DependencyServiceInjection.Droid
             }
             catch (System.Exception ex2)
             {
+                this.SendToast("EvmeBex file download error.  " + ex2.Message);
+                EvmeBex.App.ChatSendWarning("Error preparing beta update file download");
             }
         }
         bool ApkInstalledOrNot(string uri)
