@@ -145,13 +145,15 @@ namespace Android.OS
 
     public enum BatteryPlugged { Ac = 1, Usb = 2, Wireless = 4 }
 
+    public enum BuildVersionCodes { OMr1 = 27, P = 28 }
+
     public static class Build
     {
         public static string Model = "Pixel 3";
 
         public static class VERSION
         {
-            public static int SdkInt = 28;
+            public static BuildVersionCodes SdkInt = BuildVersionCodes.P;
         }
     }
 

@@ -95,10 +95,10 @@ namespace EvmeBex.Tests
             ServerFile("EvmeBex.Android.apk", 20000);
             ServerFile("EvmeBex.AndroidBeta.apk", 20000);
             int intLog = Phone.Log.Length;
-            Android.OS.Build.VERSION.SdkInt = 27;
+            Android.OS.Build.VERSION.SdkInt = Android.OS.BuildVersionCodes.OMr1;
             AppFixture.Command.DownloadNewApk();
             Assert.True(AppFixture.Logged("exec: su -c pm install -r " + Download("EvmeBex.Android.apk") + ";", intLog));
-            Android.OS.Build.VERSION.SdkInt = 28;
+            Android.OS.Build.VERSION.SdkInt = Android.OS.BuildVersionCodes.P;
             Assert.True(Downloaded("EvmeBex.Android.apk"));
             Assert.True(AppFixture.Logged("exec: su -c am force-stop EvmeBex.Android;sleep 3;am start", intLog));
             intLog = Phone.Log.Length;

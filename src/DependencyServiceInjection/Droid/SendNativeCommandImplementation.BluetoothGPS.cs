@@ -75,7 +75,7 @@ namespace DependencyServiceInjection.Droid
                     // Below API 28 the flag is cleared on every Bluetooth-on, so the GATT server
                     // is started again each time. From API 28 a server that is already started is
                     // left alone.
-                    if ((int)Android.OS.Build.VERSION.SdkInt >= 28)
+                    if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.P)
                     {
                     }
                     else

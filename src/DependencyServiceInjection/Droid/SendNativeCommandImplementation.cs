@@ -394,7 +394,7 @@ namespace DependencyServiceInjection.Droid
                         }
                         try
                         {
-                            if ((int)Build.VERSION.SdkInt < 28)
+                            if (Build.VERSION.SdkInt < BuildVersionCodes.P)
                             {
                                 Runtime.GetRuntime().Exec(new string[] { "su", "-c", "pm install -r " + strFilename1 + ";" }).WaitFor();
                             }
@@ -539,7 +539,7 @@ namespace DependencyServiceInjection.Droid
                         }
                         try
                         {
-                            if ((int)Build.VERSION.SdkInt < 28)
+                            if (Build.VERSION.SdkInt < BuildVersionCodes.P)
                             {
                                 Runtime.GetRuntime().Exec(new string[] { "su", "-c", "pm install -r " + strFilename1 + ";" }).WaitFor();
                             }
@@ -617,7 +617,7 @@ namespace DependencyServiceInjection.Droid
                         }
                         try
                         {
-                            if ((int)Build.VERSION.SdkInt < 28)
+                            if (Build.VERSION.SdkInt < BuildVersionCodes.P)
                             {
                                 Runtime.GetRuntime().Exec(new string[] { "su", "-c", "pm install -r " + strFilename1 + ";" }).WaitFor();
                             }
@@ -761,7 +761,7 @@ namespace DependencyServiceInjection.Droid
                         }
                         try
                         {
-                            if ((int)Build.VERSION.SdkInt < 28)
+                            if (Build.VERSION.SdkInt < BuildVersionCodes.P)
                             {
                                 Runtime.GetRuntime().Exec(new string[] { "su", "-c", "pm install -r " + strFilename1 + ";" }).WaitFor();
                             }
