@@ -1136,8 +1136,6 @@ namespace DependencyServiceInjection.Droid
             try
             {
                 IBluetoothLE ble = CrossBluetoothLE.Current;
-                _ = CrossBluetoothLE.Current.Adapter;
-                var state = ble.State;
                 if (ble.State == BluetoothState.On)
                 {
                     DefaultAdapter.Disable();
