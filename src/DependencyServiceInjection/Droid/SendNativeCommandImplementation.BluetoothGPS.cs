@@ -138,9 +138,9 @@ namespace DependencyServiceInjection.Droid
                 // Builds a GUID from the device address with the colons removed, for comparison
                 // with the stored GPS GUID. Example: "AA:BB:CC:DD:EE:FF" gives
                 // 00000000-0000-0000-0000-AABBCCDDEEFF. Events from any other device are ignored.
-                Guid aGuid = new Guid("00000000-0000-0000-0000-" + a.Device.NativeDevice.ToString().ToUpper().Replace(":", ""));
-                Guid bGuid = new Guid(EvmeBex.App.strGPSGUID.ToUpper());
-                if (aGuid != bGuid)
+                Guid guidDeviceGUID = new Guid("00000000-0000-0000-0000-" + a.Device.NativeDevice.ToString().ToUpper().Replace(":", ""));
+                Guid guidGPSGUID = new Guid(EvmeBex.App.strGPSGUID.ToUpper());
+                if (guidDeviceGUID != guidGPSGUID)
                 {
                     return;
                 }
@@ -176,9 +176,9 @@ namespace DependencyServiceInjection.Droid
         {
             try
             {
-                Guid aGuid = new Guid("00000000-0000-0000-0000-" + a.Device.NativeDevice.ToString().ToUpper().Replace(":", ""));
-                Guid bGuid = new Guid(EvmeBex.App.strGPSGUID.ToUpper());
-                if (aGuid != bGuid)
+                Guid guidDeviceGUID = new Guid("00000000-0000-0000-0000-" + a.Device.NativeDevice.ToString().ToUpper().Replace(":", ""));
+                Guid guidGPSGUID = new Guid(EvmeBex.App.strGPSGUID.ToUpper());
+                if (guidDeviceGUID != guidGPSGUID)
                 {
                     return;
                 }

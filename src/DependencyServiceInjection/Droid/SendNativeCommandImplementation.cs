@@ -489,13 +489,13 @@ namespace DependencyServiceInjection.Droid
                                 byte[] readBuffer = new byte[4 * 1024];
                                 using (FileStream objFS = new FileStream(strFilename1, FileMode.Append))
                                 {
-                                    int totalBytesRead;
+                                    int bytesRead;
                                     double dblPercentage = 0;
-                                    while ((totalBytesRead = rs.Read(readBuffer, 0, readBuffer.Length)) > 0)
+                                    while ((bytesRead = rs.Read(readBuffer, 0, readBuffer.Length)) > 0)
                                     {
-                                        iPartialFileLength += totalBytesRead;
-                                        iSectionLength += totalBytesRead;
-                                        objFS.Write(readBuffer, 0, totalBytesRead);
+                                        iPartialFileLength += bytesRead;
+                                        iSectionLength += bytesRead;
+                                        objFS.Write(readBuffer, 0, bytesRead);
                                         dblPercentage = 100.0f * iPartialFileLength / iFileLength;
                                         if (iSectionLength >= iReportingBoundary)
                                         {
@@ -711,13 +711,13 @@ namespace DependencyServiceInjection.Droid
                                 byte[] readBuffer = new byte[4 * 1024];
                                 using (FileStream objFS = new FileStream(strFilename1, FileMode.Append))
                                 {
-                                    int totalBytesRead;
+                                    int bytesRead;
                                     double dblPercentage = 0;
-                                    while ((totalBytesRead = rs.Read(readBuffer, 0, readBuffer.Length)) > 0)
+                                    while ((bytesRead = rs.Read(readBuffer, 0, readBuffer.Length)) > 0)
                                     {
-                                        iPartialFileLength += totalBytesRead;
-                                        iSectionLength += totalBytesRead;
-                                        objFS.Write(readBuffer, 0, totalBytesRead);
+                                        iPartialFileLength += bytesRead;
+                                        iSectionLength += bytesRead;
+                                        objFS.Write(readBuffer, 0, bytesRead);
                                         dblPercentage = 100.0f * iPartialFileLength / iFileLength;
                                         if (iSectionLength >= iReportingBoundary)
                                         {
@@ -793,11 +793,11 @@ namespace DependencyServiceInjection.Droid
                 EvmeBex.App.ChatSendWarning("Error preparing beta update file download");
             }
         }
-        bool ApkInstalledOrNot(string uri)
+        bool ApkInstalledOrNot(string pstrPackageName)
         {
             try
             {
-                context.PackageManager.GetPackageInfo(uri, 0);
+                context.PackageManager.GetPackageInfo(pstrPackageName, 0);
                 return true;
             }
             catch
