@@ -50,7 +50,6 @@ namespace DependencyServiceInjection.Droid
 					using (var battery = Application.Context.RegisterReceiver(null, filter))
 					{
 						var status = battery.GetIntExtra(BatteryManager.ExtraStatus, -1);
-						bool isCharging = status == (int)BatteryStatus.Charging || status == (int)BatteryStatus.Full;
 						// Stores the temperature as a side effect of reading. The extra is in
 						// tenths of a degree, so 312 becomes 31.2.
 						EvmeBex.App.dblBotPhoneBatteryTemp = battery.GetIntExtra(BatteryManager.ExtraTemperature, -1) / 10.0;
@@ -113,8 +112,6 @@ namespace DependencyServiceInjection.Droid
 					using (var filter = new IntentFilter(Intent.ActionBatteryChanged))
 					using (var battery = Application.Context.RegisterReceiver(null, filter))
 					{
-						var status = battery.GetIntExtra(BatteryManager.ExtraStatus, -1);
-						bool isCharging = status == (int)BatteryStatus.Charging || status == (int)BatteryStatus.Full;
 						EvmeBex.App.dblBotPhoneBatteryTemp = battery.GetIntExtra(BatteryManager.ExtraTemperature, -1) / 10.0;
 
 						var chargePlug = battery.GetIntExtra(BatteryManager.ExtraPlugged, -1);
